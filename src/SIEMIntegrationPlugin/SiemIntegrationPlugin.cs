@@ -8,7 +8,6 @@ using Torritix.TrustedDevice.Common.Helpers;
 using Torritix.TrustedDevice.Common.Interfaces;
 using Torritix.TrustedDevice.IPC.Callback;
 using Torritix.TrustedDevice.PolicyManager.Interfaces;
-using Torritix.TrustedDevice.Resources;
 using Torritix.TrustedDevice.SelCrypt.Interfaces;
 using Newtonsoft.Json;
 using System;

@@ -3,7 +3,6 @@ using System;
 using System.Xml.Serialization;
 using Torritix.TrustedDevice.PolicyManager.Interfaces;
 using Torritix.TrustedDevice.Common;
-using Torritix.TrustedDevice.Resources;
 using Torritix.TrustedDevice.Common.Interfaces;
 using Microsoft.Win32;
 using Torritix.TrustedDevice.Common.Constants;

@@ -1,6 +1,5 @@
 using Torritix.Client.Framework.Security;
 using Torritix.Client.Framework.Security.Interfaces;
-using Torritix.Client.Framework.Utilities;
 using Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Data;
 using Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Interfaces;
 using Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Policy;

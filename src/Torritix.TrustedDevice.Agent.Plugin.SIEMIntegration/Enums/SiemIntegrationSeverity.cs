@@ -6,6 +6,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Enums
         Fatal = 0,
         Error = 1,
         Warning = 2,
-        Info = 3
+        Info = 3,
+        High = 4
     }
 }

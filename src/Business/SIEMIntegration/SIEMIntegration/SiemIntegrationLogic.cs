@@ -321,7 +321,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration
                 }
 
                 // update stored service tag
-                if (hasChanged)
+                if (hasChanged || storedTagBytes == null)
                 {
                     var tagBytes = Encoding.Unicode.GetBytes(serviceTag);
                     _secureStorage.SaveData(ServiceTag, tagBytes);

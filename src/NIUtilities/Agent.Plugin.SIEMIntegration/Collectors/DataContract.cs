@@ -5,7 +5,6 @@ using Torritix.TrustedDevice.Agent.Plugin.ImageStore.Events;
 using Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Enums;
 using Torritix.TrustedDevice.Common;
 using Torritix.TrustedDevice.Common.Interfaces;
-using Torritix.TrustedDevice.Sel.Common.DataElements;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

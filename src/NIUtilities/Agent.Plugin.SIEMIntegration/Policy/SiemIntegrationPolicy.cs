@@ -25,6 +25,11 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Policy
         public const string PolicyName = nameof(SiemIntegrationPolicy);
 
         /// <summary>
+        /// Location of the SIEM Policy in the agent's policy
+        /// </summary>
+        public const string LocationFragment = PolicyName;
+
+        /// <summary>
         /// Default delay for the first data transfer after the plugin starts running
         /// </summary>
         public const int DefaultDelayedStartupInMinutes = 20;

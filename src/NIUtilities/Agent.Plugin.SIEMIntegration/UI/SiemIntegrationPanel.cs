@@ -1,7 +1,6 @@
 using Torritix.TrustedDevice.LocalConsole.Common.Panels;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.UXLib;
-using Torritix.TrustedDevice.Resources;
 using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
@@ -31,6 +30,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Panels
         [ExcludeFromCodeCoverage]
         public SiemIntegrationPanel()
         {
+            InitializeComponent();
             HeaderText = Resources.strPanelSiemIntegrationHeader;
             PromptText = Resources.strPanelSiemIntegrationPrompt;
         }
@@ -42,6 +42,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Panels
         public SiemIntegrationPanel(IConsole console)
             : base(new Guid(PluginId), console)
         {
+            InitializeComponent();
             HeaderText = Resources.strPanelSiemIntegrationHeader;
             PromptText = Resources.strPanelSiemIntegrationPrompt;
         }

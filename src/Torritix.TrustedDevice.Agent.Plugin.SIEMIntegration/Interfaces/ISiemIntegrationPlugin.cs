@@ -1,0 +1,7 @@
+namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Interfaces
+{
+    public interface ISiemIntegrationPlugin
+    {
+        void PerformSiemReporting();
+    }
+}
