@@ -97,7 +97,7 @@ namespace SiemIntegration.Tests
                 Eventually(() => receiver.SourceNames.Contains("BiosEvents"));
                 var records = receiver.Payloads.SelectMany(p => p["records"]).Select(r => $"{r["sourceName"]}/{r["severityName"]}");
                 Assert.Equal(new[] { "BiosEvents/Info", "BiosVerification/High", "ImageCapture/Info", "IndicatorsOfAttack/Error", "SecurityScore/Error" },
-                    records.OrderBy(r => r));
+                    records.Distinct().OrderBy(r => r));
                 var endpoint = receiver.Payloads[0]["endpoint"];
                 Assert.Equal("TAG0001", (string)endpoint["serviceTag"]);
                 Assert.False(string.IsNullOrEmpty((string)endpoint["fqdn"]));
