@@ -26,6 +26,7 @@ namespace SiemIntegration.Tests
 
         private SiemIntegrationRepository Repository(string[] events, string[] digest)
         {
+            Environment.SetEnvironmentVariable("TORRITIX_SERVICE_TAG", "TAG0001");
             var policy = new SiemIntegrationRepositoryPolicy { Name = "Main" };
             policy.Retry.TransientRetryIntervalInMinutes = 2;
             policy.Retry.RetryIntervalInMinutes = 7;
