@@ -118,7 +118,6 @@ namespace Torritix.Client.Framework.Plugin.Communication.Rest
     public class RestResponseError
     {
         public HttpStatusCode StatusCode { get; set; }
-        public string Content { get; set; }
     }
 
     public class RestServiceProvider
@@ -155,7 +154,7 @@ namespace Torritix.Client.Framework.Plugin.Communication.Rest
             if (response.ErrorException is WebException webException)
                 throw webException;
 
-            ResponseError = new RestResponseError { StatusCode = response.StatusCode, Content = response.Content };
+            ResponseError = new RestResponseError { StatusCode = response.StatusCode };
             _log.Write("DEBUG", $"POST {RestClient.BuildUri(request)}: {(int)response.StatusCode} {response.StatusDescription}");
             return response is TResponse typed ? typed : RestClient.Deserialize<TResponse>(response).Data;
         }
