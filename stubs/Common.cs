@@ -11,13 +11,13 @@ namespace Torritix.Client.Framework.Common
     /// <summary>Writes log lines (time, level, log id, text) to the console.</summary>
     public class Log
     {
-        public Log(string logId) { LogId = logId; }
+        private readonly string _logId;
 
-        public string LogId { get; }
+        public Log(string logId) { _logId = logId; }
 
         public void Write(string level, string text)
         {
-            Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {level,-7} [{LogId}] {text}");
+            Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {level,-7} [{_logId}] {text}");
         }
     }
 

@@ -186,8 +186,14 @@ namespace SiemIntegration.Tests
         private static bool StoredRetryData(string dataFolder)
         {
             var file = Path.Combine(dataFolder, "TrustedDevice", "SiemData", "SiemData.xml");
-            return File.Exists(file) && File.ReadAllText(file).Contains("RetryData_") &&
-                   System.Xml.Linq.XDocument.Load(file).Root.Elements().Any(e => ((string)e.Attribute("Name")).StartsWith("RetryData_") && e.HasElements);
+            try
+            {
+                return File.Exists(file) && System.Xml.Linq.XDocument.Load(file).Root.Elements().Any(e => ((string)e.Attribute("Name")).StartsWith("RetryData_") && e.HasElements);
+            }
+            catch (System.Xml.XmlException)
+            {
+                return false; // read while the storage was writing it
+            }
         }
 
         [Fact]

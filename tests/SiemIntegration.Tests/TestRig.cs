@@ -164,7 +164,7 @@ namespace SiemIntegration.Tests
         /// A policy of one repository per name; each repository takes the given sources (each "Source Severities...")
         /// for events and for its digest.
         /// </summary>
-        public static string Policy(int port, string pin, string[] names, string[] sources = null, int delayedStartup = 60, string scheme = "https")
+        public static string Policy(int port, string pin, string[] names, string[] sources = null, string scheme = "https")
         {
             var dataSources = new JArray((sources ?? new string[0]).Select(s =>
                 new JObject { ["Source"] = s.Split(' ')[0], ["Severities"] = s.Substring(s.IndexOf(' ') + 1) }));
@@ -185,7 +185,7 @@ namespace SiemIntegration.Tests
             {
                 ["SiemIntegrationPolicy"] = new JObject
                 {
-                    ["DelayedStartupInMinutes"] = delayedStartup,
+                    ["DelayedStartupInMinutes"] = 60,
                     ["RefreshIntervalInMinutes"] = 60,
                     ["Repositories"] = repositories
                 }
