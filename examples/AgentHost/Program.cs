@@ -81,8 +81,16 @@ namespace AgentHost
                 var write = File.GetLastWriteTimeUtc(dataFile);
                 if (write == lastWrite)
                     return;
+                JObject data;
+                try
+                {
+                    data = JObject.Parse(File.ReadAllText(dataFile));
+                }
+                catch (Exception e) when (e is IOException || e is JsonException)
+                {
+                    return; // locked or half written: read it again on the next tick
+                }
                 lastWrite = write;
-                var data = JObject.Parse(File.ReadAllText(dataFile));
                 foreach (var source in sources)
                     source.Load(data);
             }

@@ -416,6 +416,9 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration
                 {
                     lock (_syncObject)
                     {
+                        if (_policyPlugin != null)
+                            _policyPlugin.PolicyUpdate -= OnPolicyUpdate;
+
                         TelemetryRefreshTimer.Dispose();
 
                         _dataConsumer?.Dispose();

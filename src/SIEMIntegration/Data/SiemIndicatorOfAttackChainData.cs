@@ -73,7 +73,9 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Data
             TriggerType = indicatorOfAttackChainData.TriggerType.ToString();
             Percentage = indicatorOfAttackChainData.Percentage;
             LastUpdated = indicatorOfAttackChainData.LastUpdated;
-            ThreatCriteria = indicatorOfAttackChainData.ThreatCriteria;
+            ThreatCriteria = indicatorOfAttackChainData.ThreatCriteria == null
+                ? null
+                : new Dictionary<string, bool>(indicatorOfAttackChainData.ThreatCriteria);
         }
 
         /// <summary>

@@ -213,13 +213,13 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration
 
             lock (_syncObject)
             {
-                _siemIntegrationPolicy = siemIntegrationPolicy;
-
                 if (siemIntegrationPolicy == null)
                 {
                     _logHelper.LogWarning("Ignored Empty SIEM Integration Core Policy");
                     return;
                 }
+
+                _siemIntegrationPolicy = siemIntegrationPolicy;
 
                 List<ISiemIntegrationRepository> removeRepositories = new List<ISiemIntegrationRepository>();
                 List<SiemIntegrationRepositoryPolicy> createRepositories =
