@@ -422,7 +422,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Policy
                 logHelper.LogInfo($"{repository} repository is configured with a transient retry interval" +
                     $" ({policy.TransientRetryIntervalInMinutes}) below policy minimum ({MinimumIntervalInMinutes})." +
                     $" Using default.");
-                policy.TransientRetryIntervalInMinutes = 5;
+                policy.TransientRetryIntervalInMinutes = SiemIntegrationRepositoryRetryPolicy.DefaultTransientRetryIntervalInMinutes;
             }
 
             if (policy.RetryIntervalInMinutes < MinimumIntervalInMinutes)
@@ -430,7 +430,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Policy
                 logHelper.LogInfo($"{repository} repository is configured with a retry interval" +
                     $" ({policy.RetryIntervalInMinutes}) below policy minimum ({MinimumIntervalInMinutes})." +
                     $" Using default.");
-                policy.RetryIntervalInMinutes = 60;
+                policy.RetryIntervalInMinutes = SiemIntegrationRepositoryRetryPolicy.DefaultRetryIntervalInMinutes;
             }
         }
 

@@ -30,7 +30,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Repositories
         private readonly INetworkMonitor _networkMonitor;
 
         private const int MinutesToMilliseconds = 60000;
-        private const int DigestSourceFlag = 0x100000;
+        private const int DigestSourceFlag = SiemIntegrationRecord.DigestSourceIndexIdentifier;
         private Timer DigestRefreshTimer { get; } = new Timer();
         private Timer RetryTimer { get; } = new Timer();
 
@@ -82,7 +82,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Repositories
 
         public static string GetRetryStorageTag(Guid id)
         {
-            return $"RetryData_{id.ToString()}";
+            return $"RetryData_{id}";
         }
 
         public void Initialize(bool reregister)
@@ -364,7 +364,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Repositories
                 {
                     data = _secureStorage.DequeueData(_retryTag);
                 }
-                catch (System.Collections.Generic.KeyNotFoundException)
+                catch (KeyNotFoundException)
                 { }
                 catch (ArgumentOutOfRangeException)
                 { }
@@ -394,7 +394,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Repositories
             // and following severities, but repositories need
             // to know distinct sources for digest and event data
             var source = record.SourceIndex;
-            if (record.SourceName.StartsWith("Digest:"))
+            if (record.SourceName.StartsWith(SiemIntegrationRecord.DigestSourceNameIdentifier))
             {
                 // Mark the source as digest by applying XOR
                 // with digest flag since SiemIntegrationSource
