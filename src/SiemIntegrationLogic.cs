@@ -561,10 +561,8 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration
 
             // Biosevents
             {
-                IEnumerable<SiemIntegrationRecord> siemDataRecords;
-
                 var data = QueryData(_dataConsumer.FindByDataSource(_biosEventsDataSourceId), false);
-                siemDataRecords = SiemBiosEventData.ProcessData(data, _logHelper, true);
+                var siemDataRecords = SiemBiosEventData.ProcessData(data, _logHelper, true);
 
                 // Add biosevents to results
                 records.AddRange(siemDataRecords);
@@ -572,10 +570,8 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration
 
             // Biosverification
             {
-                IEnumerable<SiemIntegrationRecord> siemDataRecords;
-
                 var data = QueryData(_dataConsumer.FindByDataSource(_biosVerificationDataSourceId), false);
-                siemDataRecords = SiemBiosVerificationData.ProcessData(data, _logHelper, true);
+                var siemDataRecords = SiemBiosVerificationData.ProcessData(data, _logHelper, true);
 
                 // Add biosverification to results
                 records.AddRange(siemDataRecords);
@@ -583,10 +579,8 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration
 
             // IndicatorOfAttack
             {
-                IEnumerable<SiemIntegrationRecord> siemDataRecords;
-
                 var data = QueryData(_dataConsumer.FindByDataSource(_indicatorOfAttackDataSourceId), false);
-                siemDataRecords = SiemIndicatorOfAttackChainData.ProcessData(data, _logHelper, true);
+                var siemDataRecords = SiemIndicatorOfAttackChainData.ProcessData(data, _logHelper, true);
 
                 // Add Indicator of Attack to results
                 records.AddRange(siemDataRecords);
@@ -594,10 +588,8 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration
 
             // ImageCapture
             {
-                IEnumerable<SiemIntegrationRecord> siemDataRecords;
-
                 var data = QueryData(_dataConsumerSummary.FindByDataSource(_imageCaptureDataSourceId), true);
-                siemDataRecords = SiemImageCaptureData.ProcessData(data, _logHelper, true);
+                var siemDataRecords = SiemImageCaptureData.ProcessData(data, _logHelper, true);
 
                 // Add imagecaptures to results
                 records.AddRange(siemDataRecords);
@@ -605,10 +597,8 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration
 
             // SecurityScore
             {
-                IEnumerable<SiemIntegrationRecord> siemDataRecords;
-
                 var data = QueryData(_dataConsumer.FindByDataSource(_securityScoreDataSourceId), false);
-                siemDataRecords = SiemSecurityScoreData.ProcessData(data, _logHelper, true);
+                var siemDataRecords = SiemSecurityScoreData.ProcessData(data, _logHelper, true);
 
                 // Add events to results
                 records.AddRange(siemDataRecords);

@@ -83,7 +83,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Data
                 Data = securityData,
                 CorrelationId = record.CorrelationId,
                 // Different transmit formats may alterate the timestamp zone suffix 
-                Timestamp = timestamp.ToUniversalTime().ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture),
+                Timestamp = timestamp.ToUniversalTime().ToString(SiemIntegrationRecord.TimestampFormat, CultureInfo.InvariantCulture),
             };
             siemIntegrationData.SetSeverity(SiemIntegrationSeverity.Info);
             siemIntegrationData.SetSource(SiemIntegrationSource.BiosEvents, summary);
@@ -116,7 +116,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Data
         private static IEnumerable<SiemIntegrationRecord> ProcessSummaryData(List<object> dataList, ILogHelper logHelper)
         {
             var siemIntegrationList = new List<SiemIntegrationRecord>();
-            var BiosEventRecords = new Dictionary<BIOSGeneratedEventCode, BiosEventRecord>();
+            var biosEventRecords = new Dictionary<BIOSGeneratedEventCode, BiosEventRecord>();
 
             foreach (var data in dataList)
             {
@@ -131,20 +131,20 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Data
                     continue;
                 }
 
-                if (BiosEventRecords.TryGetValue(record.EventCode, out var current))
+                if (biosEventRecords.TryGetValue(record.EventCode, out var current))
                 {
                     if (record.Timestamp > current.Timestamp)
                     {
-                        BiosEventRecords[record.EventCode] = record;
+                        biosEventRecords[record.EventCode] = record;
                     }
                 }
                 else
                 {
-                    BiosEventRecords.Add(record.EventCode, record);
+                    biosEventRecords.Add(record.EventCode, record);
                 }
             }
 
-            foreach (var data in BiosEventRecords)
+            foreach (var data in biosEventRecords)
             {
                 logHelper.LogTrace($"Processing BIOS Event summary data {data.Value.EventCode}");
                 var siemIntegrationData = ProcessBiosEventRecord(data.Value, true);
@@ -221,7 +221,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Data
                 Data = securityData,
                 CorrelationId = biosVerificationData.CorrelationId,
                 // Different transmit formats may alterate the timestamp zone suffix 
-                Timestamp = securityData.CollectionTime.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture),
+                Timestamp = securityData.CollectionTime.ToString(SiemIntegrationRecord.TimestampFormat, CultureInfo.InvariantCulture),
             };
             siemIntegrationData.SetSeverity(severity);
             siemIntegrationData.SetSource(SiemIntegrationSource.BiosVerification, summary);
@@ -281,17 +281,17 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Data
                 return siemIntegrationList;
             }
 
-            foreach (var data2 in dataList)
+            foreach (var dataItem in dataList)
             {
                 // The store migration event is not relevant to SIEM
-                if (data2 is SystemNotificationEventRecord || data2 is SecureImageStoreLegacyMigrationCompleteEvent)
+                if (dataItem is SystemNotificationEventRecord || dataItem is SecureImageStoreLegacyMigrationCompleteEvent)
                 {
                     continue;
                 }
 
-                if (!(data2 is SecureImageStoreNewImageEvent imageCapture))
+                if (!(dataItem is SecureImageStoreNewImageEvent imageCapture))
                 {
-                    logHelper.LogError($"Retrieved BIOS Image Capture event of unexpected type {data2.GetType()}");
+                    logHelper.LogError($"Retrieved BIOS Image Capture event of unexpected type {dataItem.GetType()}");
                     continue;
                 }
 
@@ -304,7 +304,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.SIEMIntegration.Data
                     Data = securityData,
                     // Image hash is used as CorrelationId
                     CorrelationId = Convert.ToBase64String(imageCapture.Hash.ToArray()),
-                    Timestamp = timestamp.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture),
+                    Timestamp = timestamp.ToString(SiemIntegrationRecord.TimestampFormat, CultureInfo.InvariantCulture),
                 };
                 siemIntegrationData.SetSeverity(SiemIntegrationSeverity.Info);
                 siemIntegrationData.SetSource(SiemIntegrationSource.ImageCapture, summary);
