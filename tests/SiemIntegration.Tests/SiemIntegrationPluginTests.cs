@@ -15,8 +15,8 @@ using static Torritix.TrustedDevice.Common.CommandLine.ReturnValue;
 
 namespace SiemIntegration.Tests
 {
-    /// <summary>The plugin's jobs, run as the agent runs them, with the SIEM receiver on loopback where they upload.</summary>
-    public class PluginJobTests
+    /// <summary>The plugin's tasks, run as the agent runs them, with the SIEM receiver on loopback where they upload.</summary>
+    public class SiemIntegrationPluginTests
     {
         private static readonly string UnusedPin = Convert.ToBase64String(new byte[32]);
 
